@@ -266,11 +266,11 @@ public class GenericRepository<T> : IGenericRepository<T> where T : class
             
             if (session != null)
             {
-                result = await _collection.ReplaceOneAsync(session, filter, entity, null, cancellationToken);
+                result = await _collection.ReplaceOneAsync(session, filter, entity, (ReplaceOptions?)null, cancellationToken);
             }
             else
             {
-                result = await _collection.ReplaceOneAsync(filter, entity, null, cancellationToken);
+                result = await _collection.ReplaceOneAsync(filter, entity, (ReplaceOptions?)null, cancellationToken);
             }
             
             // MatchedCount is used rather than ModifiedCount, so replacing a document with
