@@ -15,7 +15,7 @@ namespace Draveza.AI.Data.Mongodb;
 /// write and rethrows driver errors as InvalidOperationException. Cancellation is logged and
 /// rethrown unchanged.
 /// </summary>
-public class GenericRepository<T> : IGenericRepository<T> where T : class
+public class GenericRepository<T> : IGenericRepository<T>, IRepository<T>, IBulkRepository<T> where T : class
 {
     private readonly IMongoCollection<T> _collection;
     private readonly ILogger<GenericRepository<T>> _logger;
@@ -239,17 +239,17 @@ public class GenericRepository<T> : IGenericRepository<T> where T : class
             timestampedEntity.UpdatedAt = now;
         }
 
-        // Id is read by reflection, "Id" first and then "_id". A type with neither property cannot
-        // be updated at all.
+        // Id is read by reflection, "Id" first and then "_id"; a BsonDocument or ExpandoObject holds
+        // _id as an element instead. Any other type with neither property cannot be updated at all.
         var idProperty = typeof(T).GetProperty("Id") ?? typeof(T).GetProperty("_id");
-        if (idProperty == null)
+        if (idProperty == null && !IsDocumentType)
         {
             _logger.LogError("Entity {EntityType} must have an Id or _id property", typeof(T).Name);
             throw new InvalidOperationException($"Entity {typeof(T).Name} must have an Id or _id property");
         }
 
         // Checked before the try block, so a null Id is never wrapped as a database error.
-        var idValue = idProperty.GetValue(entity);
+        var idValue = GetIdValue(entity, idProperty);
         if (idValue == null)
         {
             _logger.LogWarning("Entity Id cannot be null for update operation");
@@ -258,8 +258,6 @@ public class GenericRepository<T> : IGenericRepository<T> where T : class
 
         try
         {
-            // The value goes into the filter as-is, with no string-to-ObjectId conversion. A
-            // string Id therefore matches only a string _id stored in the document.
             var filter = CreateIdFilterFromValue(idValue);
 
             ReplaceOneResult result;
@@ -485,7 +483,7 @@ public class GenericRepository<T> : IGenericRepository<T> where T : class
         return Regex.Escape(pattern)
             .Replace("\\*", ".*")      // * becomes .* (any characters)
             .Replace("\\?", ".")       // ? becomes . (single character)
-            .Replace("\\%", ".*");     // % becomes .* (SQL-style wildcard)
+            .Replace("%", ".*");       // % becomes .* (SQL-style wildcard; Regex.Escape leaves it as is)
     }
 
     /// <summary>
@@ -528,7 +526,13 @@ public class GenericRepository<T> : IGenericRepository<T> where T : class
     /// <returns>FilterDefinition for the entity type</returns>
     private FilterDefinition<T> CreateIdFilterFromValue(object idValue)
     {
-        // Every branch builds the same equality filter on "_id" with the raw value.
+        // A string that parses as an ObjectId is matched as that ObjectId, as in CreateIdFilter;
+        // any other value goes into the equality filter on "_id" as it is.
+        if (idValue is string text && ObjectId.TryParse(text, out var objectId))
+        {
+            idValue = objectId;
+        }
+
         if (typeof(T) == typeof(BsonDocument))
         {
             return Builders<T>.Filter.Eq("_id", idValue);
@@ -542,6 +546,19 @@ public class GenericRepository<T> : IGenericRepository<T> where T : class
             return Builders<T>.Filter.Eq("_id", idValue);
         }
     }
+
+    private static bool IsDocumentType => typeof(T) == typeof(BsonDocument) || typeof(T) == typeof(System.Dynamic.ExpandoObject);
+
+    /// <summary>
+    /// Reads the id from the Id property, or from the _id element of a BsonDocument (as its .NET
+    /// value) or an ExpandoObject
+    /// </summary>
+    private static object? GetIdValue(T entity, PropertyInfo? idProperty) => entity switch
+    {
+        BsonDocument document => document.TryGetValue("_id", out var id) ? BsonTypeMapper.MapToDotNetValue(id) : null,
+        System.Dynamic.ExpandoObject expando => ((IDictionary<string, object?>)expando).TryGetValue("_id", out var id) ? id : null,
+        _ => idProperty!.GetValue(entity)
+    };
 
     #region Bulk Operations
 
@@ -664,7 +681,7 @@ public class GenericRepository<T> : IGenericRepository<T> where T : class
         // The Id property is resolved once for the whole batch rather than per entity. The lookup
         // order matches UpdateAsync, where "Id" wins over "_id".
         var idProperty = typeof(T).GetProperty("Id") ?? typeof(T).GetProperty("_id");
-        if (idProperty == null)
+        if (idProperty == null && !IsDocumentType)
         {
             _logger.LogError("Entity {EntityType} must have an Id or _id property", typeof(T).Name);
             throw new InvalidOperationException($"Entity {typeof(T).Name} must have an Id or _id property");
@@ -691,7 +708,7 @@ public class GenericRepository<T> : IGenericRepository<T> where T : class
                     timestampedEntity.UpdatedAt = now;
                 }
 
-                var idValue = idProperty.GetValue(entity);
+                var idValue = GetIdValue(entity, idProperty);
                 if (idValue == null)
                 {
                     _logger.LogWarning("Entity with null Id found in bulk update collection");

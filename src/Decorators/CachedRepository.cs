@@ -1,8 +1,11 @@
 using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using MongoDB.Driver;
 using Draveza.AI.Data.Mongodb.Contracts;
+using Draveza.AI.Data.Mongodb.Extensions;
 using Draveza.AI.Data.Mongodb.Models;
+using Draveza.AI.Data.Mongodb.Services;
 using System.Linq.Expressions;
 
 namespace Draveza.AI.Data.Mongodb.Decorators
@@ -21,7 +24,7 @@ namespace Draveza.AI.Data.Mongodb.Decorators
         private readonly string _entityTypeName;
 
         public CachedRepository(
-            IRepository<T> repository,
+            [FromKeyedServices(ServiceCollectionExtensions.DecoratedServiceKey)] IRepository<T> repository,
             IMemoryCache cache,
             ILogger<CachedRepository<T>> logger,
             ICacheTimestampProvider timestampProvider,
@@ -142,7 +145,6 @@ namespace Draveza.AI.Data.Mongodb.Decorators
                 _logger.LogDebug("Cached newly inserted {EntityType} with id: {Id}", _entityTypeName, id);
             }
 
-            // Currently only logs; cached List and ListByPattern results stay until they expire.
             InvalidateListCaches();
         }
 
@@ -241,15 +243,18 @@ namespace Draveza.AI.Data.Mongodb.Decorators
         }
 
         /// <summary>
-        /// Only logs; no entries are removed.
+        /// Entries of this type whose cache timestamp is older than the given one are no longer
+        /// valid; the cutoff is kept in the shared cache, so every scope honours it.
         /// </summary>
         public void InvalidateCacheByTimestamp(DateTime timestamp)
         {
+            _cache.Set(GenerateCacheKey("InvalidatedBefore", string.Empty), timestamp);
             _logger.LogDebug("Cache invalidation by timestamp triggered for {EntityType} at {Timestamp}", _entityTypeName, timestamp);
         }
 
         public void InvalidateListCaches()
         {
+            CacheInvalidationListener.RemoveListEntries(_cache, _entityTypeName);
             _logger.LogDebug("List cache invalidation triggered for {EntityType}", _entityTypeName);
         }
 
@@ -299,13 +304,15 @@ namespace Draveza.AI.Data.Mongodb.Decorators
 
         private bool IsCacheEntryValid(T entity)
         {
-            // Any non-null entity counts as valid; the timestamp is read but its value does not
-            // affect the result.
+            // A non-null entity is valid unless its cache timestamp is older than the cutoff set by
+            // InvalidateCacheByTimestamp.
             if (entity == null) return false;
             
-            _timestampProvider.GetCacheTimestamp(entity);
+            var timestamp = _timestampProvider.GetCacheTimestamp(entity);
 
-            return true;
+            return !(timestamp.HasValue
+                && _cache.TryGetValue(GenerateCacheKey("InvalidatedBefore", string.Empty), out DateTime cutoff)
+                && timestamp.Value < cutoff);
         }
     }
 }

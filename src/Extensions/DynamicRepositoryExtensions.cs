@@ -92,7 +92,7 @@ public static class DynamicRepositoryExtensions
         T entity,
         CancellationToken cancellationToken = default) where T : class
     {
-        // The entity goes through BSON and then into a flat Expando, so ObjectIds become strings
+        // The entity goes through BSON and then into a flat Expando, so ObjectIds stay ObjectIds
         // and unlisted BSON types become their string form before storage.
         var expando = ToExpandoObject(entity);
         await repository.InsertAsync(expando, cancellationToken);
@@ -120,8 +120,8 @@ public static class DynamicRepositoryExtensions
         T entity,
         CancellationToken cancellationToken = default) where T : class
     {
-        // This uses the same lossy Expando conversion as the insert, so a stored ObjectId _id may
-        // come back as a string.
+        // This uses the same Expando conversion as the insert, so an ObjectId _id stays an
+        // ObjectId and matches the stored one.
         var expando = ToExpandoObject(entity);
         await repository.UpdateAsync(expando, cancellationToken);
     }
@@ -247,7 +247,7 @@ public static class DynamicRepositoryExtensions
             BsonType.Double => bsonValue.AsDouble,
             BsonType.Boolean => bsonValue.AsBoolean,
             BsonType.DateTime => bsonValue.ToUniversalTime(),
-            BsonType.ObjectId => bsonValue.AsObjectId.ToString(),
+            BsonType.ObjectId => bsonValue.AsObjectId,
             BsonType.Array => bsonValue.AsBsonArray.Select(ToObject).ToList(),
             BsonType.Document => bsonValue.AsBsonDocument.ToDictionary(el => el.Name, el => ToObject(el.Value)),
             BsonType.Null => null,

@@ -10,6 +10,11 @@ namespace Draveza.AI.Data.Mongodb.Extensions
 {
     public static class ServiceCollectionExtensions
     {
+        /// <summary>
+        /// Service key under which Decorate keeps an open-generic original implementation
+        /// </summary>
+        public const string DecoratedServiceKey = "Draveza.AI.Data.Mongodb.Decorated";
+
         public static IServiceCollection AddMongoDbRepositories(
             this IServiceCollection services,
             string connectionString,
@@ -114,9 +119,10 @@ namespace Draveza.AI.Data.Mongodb.Extensions
             
             if (cacheExpiration.HasValue)
             {
-                // The expiration is registered as a bare TimeSpan singleton, so it applies to
-                // every TimeSpan consumer in the container, not only this decorator.
-                services.AddSingleton(typeof(TimeSpan), _ => cacheExpiration.Value);
+                // The expiration is registered as a bare TimeSpan? singleton, the type that
+                // CachedRepository's constructor asks for, so it applies to every TimeSpan?
+                // consumer in the container, not only this decorator.
+                services.AddSingleton(typeof(TimeSpan?), _ => cacheExpiration.Value);
             }
 
             return services;
@@ -178,7 +184,9 @@ namespace Draveza.AI.Data.Mongodb.Extensions
         /// <summary>
         /// Replaces each registration of interfaceType with a factory that builds the original
         /// implementation and passes it to the decorator's constructor, keeping the original
-        /// lifetime.
+        /// lifetime. The container takes no factory for an open generic, so there the original
+        /// implementation stays under DecoratedServiceKey and the decorator becomes the
+        /// implementation; its inner parameter takes the kept one through [FromKeyedServices].
         /// </summary>
         public static IServiceCollection Decorate(
             this IServiceCollection services,
@@ -190,6 +198,13 @@ namespace Draveza.AI.Data.Mongodb.Extensions
             foreach (var originalService in descriptors)
             {
                 services.Remove(originalService);
+
+                if (interfaceType.IsGenericTypeDefinition)
+                {
+                    services.Add(new ServiceDescriptor(interfaceType, DecoratedServiceKey, originalService.ImplementationType!, originalService.Lifetime));
+                    services.Add(new ServiceDescriptor(interfaceType, decoratorType, originalService.Lifetime));
+                    continue;
+                }
                 
                 var instanceFactory = new Func<IServiceProvider, object>(provider =>
                 {

@@ -49,6 +49,12 @@ public class CacheInvalidationListener : BackgroundService
 
     private async Task StartChangeStreamListeners(CancellationToken cancellationToken)
     {
+        if (!_options.EnableChangeStreams)
+        {
+            _logger.LogInformation("Change streams are disabled; no collection is watched");
+            return;
+        }
+
         // Monitor specific collections
         foreach (var collectionName in _options.MonitoredCollections)
         {
@@ -70,7 +76,7 @@ public class CacheInvalidationListener : BackgroundService
                 var options = new ChangeStreamOptions
                 {
                     FullDocument = ChangeStreamFullDocumentOption.UpdateLookup,
-                    MaxAwaitTime = TimeSpan.FromSeconds(30)
+                    MaxAwaitTime = _options.MaxAwaitTime
                 };
 
                 // A failure here is caught below and only skips this collection; the other
@@ -180,12 +186,13 @@ public class CacheInvalidationListener : BackgroundService
                 entityType.Name, documentId, operationType);
 
             // The pipeline only lets these four types through, so this condition holds for every
-            // event that reaches it and only writes a log line.
+            // event that reaches it.
             if (operationType == ChangeStreamOperationType.Insert ||
                 operationType == ChangeStreamOperationType.Update ||
                 operationType == ChangeStreamOperationType.Replace ||
                 operationType == ChangeStreamOperationType.Delete)
             {
+                RemoveListEntries(memoryCache, entityType.Name);
                 _logger.LogDebug("Triggered list cache invalidation for entity type: {EntityType}", entityType.Name);
             }
         }
@@ -193,6 +200,21 @@ public class CacheInvalidationListener : BackgroundService
         {
             _logger.LogError(ex, "Error invalidating cache for entity {EntityType} with id: {Id}", 
                 entityType.Name, documentId);
+        }
+    }
+
+    /// <summary>
+    /// Removes the List and ListByPattern entries of one entity type (keys
+    /// "{TypeName}:List:..." and "{TypeName}:ListByPattern:..."); MemoryCache lists its keys.
+    /// </summary>
+    internal static void RemoveListEntries(IMemoryCache cache, string entityTypeName)
+    {
+        if (cache is not MemoryCache memoryCache) return;
+
+        foreach (var key in memoryCache.Keys.OfType<string>()
+            .Where(k => k.StartsWith($"{entityTypeName}:List:") || k.StartsWith($"{entityTypeName}:ListByPattern:")))
+        {
+            cache.Remove(key);
         }
     }
 

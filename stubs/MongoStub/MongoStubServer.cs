@@ -357,6 +357,7 @@ public sealed class MongoStubServer : IDisposable
     private BsonDocument Find(string ns, BsonDocument command, Txn? txn)
     {
         var filter = command.GetValue("filter", new BsonDocument()).AsBsonDocument;
+        Filter.Matches(new BsonDocument(), filter); // an invalid filter fails even on an empty collection
         var docs = View(ns, txn).Where(d => Filter.Matches(d, filter)).ToList();
         var limit = Math.Abs(command.GetValue("limit", 0).ToInt32());
         if (limit > 0) docs = docs.Take(limit).ToList();
