@@ -218,7 +218,8 @@ public static class DynamicRepositoryExtensions
     /// </summary>
     private static ExpandoObject ToExpandoObject(this object obj)
     {
-        var bsonDoc = obj.ToBsonDocument();
+        // Serialized by its runtime type; as object the driver refuses types it was not told to allow.
+        var bsonDoc = obj.ToBsonDocument(obj.GetType());
         var expando = new ExpandoObject();
         var dict = (IDictionary<string, object?>)expando;
 
