@@ -26,7 +26,7 @@ public class ChangeStreamTests(StubFixture stub)
         });
         var host = builder.Build();
         await host.StartAsync();
-        await Task.Delay(300); // the listener opens its change stream in the background
+        await Task.Delay(500); // the listener opens its change stream in the background
         var repository = host.Services.CreateScope().ServiceProvider.GetRequiredService<IRepository<Product>>();
         var product = new Product { Name = "Watched" };
         await repository.InsertAsync(product, ct);
