@@ -8,6 +8,7 @@ namespace Draveza.AI.Data.Mongodb.Models;
 /// Id, CreatedAt and UpdatedAt get fresh values on construction; deserialization overwrites them
 /// with stored values.
 /// </summary>
+[BsonIgnoreExtraElements(Inherited = true)]
 public abstract class BaseEntity : ITimestampedEntity
 {
     [BsonId]

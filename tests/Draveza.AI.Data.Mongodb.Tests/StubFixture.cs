@@ -1,7 +1,6 @@
 using Draveza.AI.Data.Mongodb.Extensions;
 using Draveza.AI.Data.Mongodb.Models;
 using Microsoft.Extensions.DependencyInjection;
-using MongoDB.Bson.Serialization.Attributes;
 using MongoStub;
 using Xunit;
 
@@ -33,7 +32,6 @@ public class StubCollection : ICollectionFixture<StubFixture>
 {
 }
 
-[BsonIgnoreExtraElements]
 public class Product : BaseEntity
 {
     public string Name { get; set; } = "";
