@@ -22,13 +22,14 @@ public sealed class MongoStubServer : IDisposable
     }
 
     // A query cursor holds the documents not yet returned; a change-stream cursor (Match set)
-    // receives events as they are committed.
+    // receives events as they are committed, until its collection is dropped (Ended).
     private sealed class Cursor(string ns, IEnumerable<BsonDocument> docs, BsonDocument? match = null)
     {
         public readonly string Ns = ns;
         public readonly BsonDocument? Match = match;
         public readonly ConcurrentQueue<BsonDocument> Docs = new(docs);
         public readonly SemaphoreSlim Signal = new(0);
+        public volatile bool Ended;
     }
 
     private readonly TcpListener _listener;
@@ -217,6 +218,14 @@ public sealed class MongoStubServer : IDisposable
             case "aborttransaction":
                 _txns.Remove(txnKey);
                 return Ok();
+            case "drop":
+                _data.Remove(ns);
+                foreach (var stream in _cursors.Values.Where(c => c.Match != null && c.Ns == ns))
+                {
+                    stream.Ended = true;
+                    stream.Signal.Release();
+                }
+                return Ok(new BsonDocument("ns", ns));
         }
 
         Txn? txn = null;
@@ -426,7 +435,7 @@ public sealed class MongoStubServer : IDisposable
         }
         var batch = new List<BsonDocument>();
         while ((batchSize == 0 || batch.Count < batchSize) && cursor.Docs.TryDequeue(out var doc)) batch.Add(doc);
-        if (cursor.Match == null && cursor.Docs.IsEmpty)
+        if ((cursor.Match == null || cursor.Ended) && cursor.Docs.IsEmpty)
         {
             _cursors.TryRemove(cursorId, out _);
             cursorId = 0;
