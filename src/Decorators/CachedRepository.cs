@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using MongoDB.Bson.Serialization;
 using MongoDB.Driver;
 using Draveza.AI.Data.Mongodb.Contracts;
 using Draveza.AI.Data.Mongodb.Extensions;
@@ -69,8 +70,8 @@ namespace Draveza.AI.Data.Mongodb.Decorators
             var entity = await _repository.GetByIdAsync(id, session, cancellationToken);
             
             // Null results are not cached, so repeated lookups of a missing id always reach the
-            // database.
-            if (entity != null)
+            // database; nor is a read inside a transaction, which may still be rolled back.
+            if (entity != null && session?.IsInTransaction != true)
             {
                 var cacheEntryOptions = CreateCacheOptions(entity);
                 _cache.Set(cacheKey, entity, cacheEntryOptions);
@@ -87,10 +88,10 @@ namespace Draveza.AI.Data.Mongodb.Decorators
 
         public async Task<IEnumerable<T>> ListAsync(Expression<Func<T, bool>> filter, IClientSessionHandle? session = null, CancellationToken cancellationToken = default)
         {
-            // The key is the expression's ToString text, and captured variables print as closure
-            // member names rather than values. Two calls with different captured values can
-            // therefore share one entry.
-            var cacheKey = GenerateCacheKey("List", filter.ToString());
+            // The key is the filter as the driver renders it for the server, so captured variables
+            // appear as their values and two calls share an entry only when they send one query.
+            var rendered = Builders<T>.Filter.Where(filter).Render(new RenderArgs<T>(BsonSerializer.LookupSerializer<T>(), BsonSerializer.SerializerRegistry));
+            var cacheKey = GenerateCacheKey("List", rendered.ToString());
             
             if (_cache.TryGetValue(cacheKey, out IEnumerable<T>? cachedResults))
             {
@@ -111,9 +112,10 @@ namespace Draveza.AI.Data.Mongodb.Decorators
             _logger.LogDebug("Cache miss for {EntityType} list query", _entityTypeName);
             var entities = (await _repository.ListAsync(filter, session, cancellationToken)).ToList();
             
-            // Empty results are not cached. Expiry options are derived from the first entity only;
-            // for example, for three results only item 0's timestamp is consulted.
-            if (entities.Any())
+            // Empty results are not cached, nor results read inside a transaction. Expiry options
+            // are derived from the first entity only; for example, for three results only item 0's
+            // timestamp is consulted.
+            if (entities.Any() && session?.IsInTransaction != true)
             {
                 var cacheEntryOptions = CreateCacheOptions(entities.First());
                 _cache.Set(cacheKey, entities, cacheEntryOptions);
@@ -135,9 +137,14 @@ namespace Draveza.AI.Data.Mongodb.Decorators
             await _repository.InsertAsync(entity, session, cancellationToken);
             
             // The id is read by reflection after the insert, so an Id the store assigned during
-            // insert is picked up.
+            // insert is picked up. A write inside a transaction may still be rolled back, so its
+            // entry is removed rather than set.
             var id = GetEntityId(entity);
-            if (id != null)
+            if (id != null && session?.IsInTransaction == true)
+            {
+                _cache.Remove(GenerateCacheKey("GetById", id));
+            }
+            else if (id != null)
             {
                 var cacheKey = GenerateCacheKey("GetById", id);
                 var cacheOptions = CreateCacheOptions(entity);
@@ -157,8 +164,13 @@ namespace Draveza.AI.Data.Mongodb.Decorators
         {
             await _repository.UpdateAsync(entity, session, cancellationToken);
             
+            // As in InsertAsync, a write inside a transaction removes the entry rather than sets it.
             var id = GetEntityId(entity);
-            if (id != null)
+            if (id != null && session?.IsInTransaction == true)
+            {
+                _cache.Remove(GenerateCacheKey("GetById", id));
+            }
+            else if (id != null)
             {
                 var cacheKey = GenerateCacheKey("GetById", id);
                 var cacheOptions = CreateCacheOptions(entity);
@@ -215,7 +227,7 @@ namespace Draveza.AI.Data.Mongodb.Decorators
             _logger.LogDebug("Cache miss for {EntityType} pattern query", _entityTypeName);
             var entities = (await _repository.ListByPatternAsync(fieldName, pattern, type, session, cancellationToken)).ToList();
             
-            if (entities.Any())
+            if (entities.Any() && session?.IsInTransaction != true)
             {
                 var cacheEntryOptions = CreateCacheOptions(entities.First());
                 _cache.Set(cacheKey, entities, cacheEntryOptions);

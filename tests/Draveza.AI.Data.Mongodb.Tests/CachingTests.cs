@@ -3,6 +3,7 @@ using Draveza.AI.Data.Mongodb.Decorators;
 using Draveza.AI.Data.Mongodb.Extensions;
 using Draveza.AI.Data.Mongodb.Models;
 using Microsoft.Extensions.DependencyInjection;
+using MongoDB.Driver;
 using Xunit;
 
 namespace Draveza.AI.Data.Mongodb.Tests;
@@ -36,6 +37,9 @@ public class CachingTests(StubFixture stub)
         using var _ = provider;
         Assert.Single(await cached.ListAsync(p => true, ct));
         Assert.Single(await cached.ListByPatternAsync("Name", "cach*", PatternType.Auto, ct));
+        async Task<int> Named(string name) => (await cached.ListAsync(p => p.Name == name, ct)).Count();
+        Assert.Equal(1, await Named("Cached"));
+        Assert.Equal(0, await Named("Other"));
 
         await Rename(direct, product.Id, "Behind");
         Assert.Equal("Cached", (await cached.GetByIdAsync(product.Id, ct))!.Name);
@@ -51,6 +55,28 @@ public class CachingTests(StubFixture stub)
         await cached.DeleteAsync(product.Id, ct);
         Assert.Null(await cached.GetByIdAsync(product.Id, ct));
         Assert.Single(await cached.ListAsync(p => true, ct));
+    }
+
+    [Fact]
+    public async Task WritesAndReadsInsideAnAbortedTransaction_LeaveNothingCached()
+    {
+        var (provider, cached, _, product) = await Setup();
+        using var _ = provider;
+        using var session = await provider.GetRequiredService<IMongoClient>().StartSessionAsync();
+        session.StartTransaction();
+        var rolledBack = new Product { Name = "Rolled back" };
+        await cached.InsertAsync(rolledBack, session);
+        product.Name = "Uncommitted";
+        await cached.UpdateAsync(product, session);
+        Assert.NotNull(await cached.GetByIdAsync(rolledBack.Id, session));
+        Assert.Equal(2, (await cached.ListAsync(p => true, session)).Count());
+        Assert.Equal(2, (await cached.ListByPatternAsync("Name", "*", PatternType.Wildcard, session)).Count());
+        await session.AbortTransactionAsync();
+
+        Assert.Null(await cached.GetByIdAsync(rolledBack.Id, ct));
+        Assert.Equal("Cached", (await cached.GetByIdAsync(product.Id, ct))!.Name);
+        Assert.Single(await cached.ListAsync(p => true, ct));
+        Assert.Single(await cached.ListByPatternAsync("Name", "*", PatternType.Wildcard, ct));
     }
 
     [Fact]

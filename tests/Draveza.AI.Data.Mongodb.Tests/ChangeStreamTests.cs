@@ -45,7 +45,7 @@ public class ChangeStreamTests(StubFixture stub)
     {
         for (var waited = 0; waited < milliseconds; waited += 50)
         {
-            if (!cache.TryGetValue("Product:List:p => True", out _)) return true;
+            if (!cache.TryGetValue("Product:List:{ }", out _)) return true;
             await Task.Delay(50);
         }
         return false;
