@@ -108,8 +108,9 @@ public class CacheInvalidationListener : BackgroundService
 
         try
         {
-            // MoveNextAsync can return false when an await window passes with no events, so the
-            // loop polls again instead of treating false as the end of the stream.
+            // An await window that passes with no events gives an empty batch; MoveNextAsync
+            // returns false only once the server has closed the stream (e.g. the collection was
+            // dropped or renamed), so false ends the loop.
             while (!cancellationToken.IsCancellationRequested)
             {
                 if (await changeStream.MoveNextAsync(cancellationToken))
@@ -120,6 +121,10 @@ public class CacheInvalidationListener : BackgroundService
                         // catches its own errors, so one bad event does not end the loop.
                         await ProcessChangeEvent(change, collectionName);
                     }
+                }
+                else
+                {
+                    break;
                 }
             }
         }
@@ -222,15 +227,17 @@ public class CacheInvalidationListener : BackgroundService
     {
         // Try to resolve entity type from collection name
         // Assumes collection name matches entity type name (e.g., "Users" collection -> "User" entity)
-        var entityTypeName = collectionName.TrimEnd('s'); // Simple pluralization removal
-        // Throws IndexOutOfRange on a name made only of 's' characters or empty; the caller's
-        // catch logs it and the event is skipped.
+        var entityTypeName = collectionName.EndsWith('s') ? collectionName[..^1] : collectionName; // Simple pluralization removal
+        // Throws IndexOutOfRange on an empty name or "s"; the caller's catch logs it and the
+        // event is skipped.
         entityTypeName = char.ToUpper(entityTypeName[0]) + entityTypeName.Substring(1);
+        // An "-es" plural ("addresses" -> "Address") or a name used as it is ("address") matches too
+        var candidates = new[] { entityTypeName, collectionName.EndsWith("es") ? collectionName[..^2] : collectionName };
 
         // Look for the entity type in all loaded assemblies
         var entityType = AppDomain.CurrentDomain.GetAssemblies()
             .SelectMany(a => a.GetTypes())
-            .FirstOrDefault(t => t.Name.Equals(entityTypeName, StringComparison.OrdinalIgnoreCase));
+            .FirstOrDefault(t => candidates.Contains(t.Name, StringComparer.OrdinalIgnoreCase));
 
         return entityType;
     }

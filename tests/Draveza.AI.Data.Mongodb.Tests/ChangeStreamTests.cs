@@ -1,10 +1,13 @@
+using System.Diagnostics;
 using Draveza.AI.Data.Mongodb.Contracts;
 using Draveza.AI.Data.Mongodb.Extensions;
 using Draveza.AI.Data.Mongodb.Factories;
+using Draveza.AI.Data.Mongodb.Models;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using MongoDB.Bson;
+using MongoDB.Driver;
 using Xunit;
 
 namespace Draveza.AI.Data.Mongodb.Tests;
@@ -20,7 +23,7 @@ public class ChangeStreamTests(StubFixture stub)
         builder.Services.AddMongoDbRepositories(stub.Server.ConnectionString, "db" + Guid.NewGuid().ToString("N"));
         builder.Services.AddHybridCaching(TimeSpan.FromMinutes(5), o =>
         {
-            o.MonitoredCollections = new[] { "products" };
+            o.MonitoredCollections = new[] { "products", "addresss", "addresses", "address" };
             o.EnableChangeStreams = enableChangeStreams;
             o.MaxAwaitTime = TimeSpan.FromMilliseconds(200);
         });
@@ -41,11 +44,11 @@ public class ChangeStreamTests(StubFixture stub)
             .UpdateAsync(product.ToBsonDocument().Set("Name", "Elsewhere"), CancellationToken.None);
 
     // The listener removes the entity entry, then the type's list entries.
-    private static async Task<bool> ListEvicted(IMemoryCache cache, int milliseconds)
+    private static async Task<bool> ListEvicted(IMemoryCache cache, int milliseconds, string key = "Product:List:{ }")
     {
         for (var waited = 0; waited < milliseconds; waited += 50)
         {
-            if (!cache.TryGetValue("Product:List:{ }", out _)) return true;
+            if (!cache.TryGetValue(key, out _)) return true;
             await Task.Delay(50);
         }
         return false;
@@ -79,4 +82,49 @@ public class ChangeStreamTests(StubFixture stub)
         Assert.True(cache.TryGetValue($"Product:GetById:{product.Id}", out _));
         await host.StopAsync();
     }
+
+    [Fact]
+    public async Task Listener_FindsTypesWhoseNameEndsInS_ForRepositoryPluralAndSingularCollections()
+    {
+        var (host, _, cache, _) = await StartHost(enableChangeStreams: true);
+        using var _h = host;
+        var services = host.Services.CreateScope().ServiceProvider;
+        var addresses = services.GetRequiredService<IRepository<Address>>();
+        var home = new Address { Street = "Main" };
+        await addresses.InsertAsync(home, ct);
+
+        await services.GetRequiredService<DynamicRepositoryFactory>().CreateBsonRepositoryFor<Address>()
+            .UpdateAsync(home.ToBsonDocument().Set("Street", "Elsewhere"), ct);
+        Assert.True(await ListEvicted(cache, 5000, $"Address:GetById:{home.Id}"));
+
+        foreach (var collection in new[] { "addresses", "address" })
+        {
+            var id = ObjectId.GenerateNewId();
+            cache.Set($"Address:GetById:{id}", home);
+            await services.GetRequiredService<DynamicRepositoryFactory>().CreateBsonRepository(collection)
+                .InsertAsync(new BsonDocument("_id", id), ct);
+            Assert.True(await ListEvicted(cache, 5000, $"Address:GetById:{id}"));
+        }
+        await host.StopAsync();
+    }
+
+    [Fact]
+    public async Task Listener_StopsReadingAStreamTheServerClosed()
+    {
+        var (host, _, _, _) = await StartHost(enableChangeStreams: true);
+        using var _h = host;
+
+        await host.Services.GetRequiredService<IMongoDatabase>().DropCollectionAsync("products");
+        await Task.Delay(500);
+        var cpu = Process.GetCurrentProcess().TotalProcessorTime;
+        await Task.Delay(1000);
+
+        Assert.True(Process.GetCurrentProcess().TotalProcessorTime - cpu < TimeSpan.FromMilliseconds(500));
+        await host.StopAsync();
+    }
+}
+
+public class Address : BaseEntity
+{
+    public string Street { get; set; } = "";
 }
