@@ -44,7 +44,7 @@ public class ChangeStreamTests(StubFixture stub)
             .UpdateAsync(product.ToBsonDocument().Set("Name", "Elsewhere"), CancellationToken.None);
 
     // The listener removes the entity entry, then the type's list entries.
-    private static async Task<bool> ListEvicted(IMemoryCache cache, int milliseconds, string key = "Product:List:{ }")
+    private static async Task<bool> Evicted(IMemoryCache cache, int milliseconds, string key = "Product:List:{ }")
     {
         for (var waited = 0; waited < milliseconds; waited += 50)
         {
@@ -61,13 +61,13 @@ public class ChangeStreamTests(StubFixture stub)
         using var _ = host;
 
         await RenameElsewhere(host, product);
-        Assert.True(await ListEvicted(cache, 5000));
+        Assert.True(await Evicted(cache, 5000));
         Assert.Equal("Elsewhere", (await repository.GetByIdAsync(product.Id, ct)).Name);
 
         await host.StopAsync();
         await repository.ListAsync(p => true, ct);
         await RenameElsewhere(host, product);
-        Assert.False(await ListEvicted(cache, 1000));
+        Assert.False(await Evicted(cache, 1000));
     }
 
     [Fact]
@@ -78,7 +78,7 @@ public class ChangeStreamTests(StubFixture stub)
 
         await RenameElsewhere(host, product);
 
-        Assert.False(await ListEvicted(cache, 1000));
+        Assert.False(await Evicted(cache, 1000));
         Assert.True(cache.TryGetValue($"Product:GetById:{product.Id}", out _));
         await host.StopAsync();
     }
@@ -89,21 +89,19 @@ public class ChangeStreamTests(StubFixture stub)
         var (host, _, cache, _) = await StartHost(enableChangeStreams: true);
         using var _h = host;
         var services = host.Services.CreateScope().ServiceProvider;
-        var addresses = services.GetRequiredService<IRepository<Address>>();
+        var factory = services.GetRequiredService<DynamicRepositoryFactory>();
         var home = new Address { Street = "Main" };
-        await addresses.InsertAsync(home, ct);
+        await services.GetRequiredService<IRepository<Address>>().InsertAsync(home, ct);
 
-        await services.GetRequiredService<DynamicRepositoryFactory>().CreateBsonRepositoryFor<Address>()
-            .UpdateAsync(home.ToBsonDocument().Set("Street", "Elsewhere"), ct);
-        Assert.True(await ListEvicted(cache, 5000, $"Address:GetById:{home.Id}"));
+        await factory.CreateBsonRepositoryFor<Address>().UpdateAsync(home.ToBsonDocument().Set("Street", "Elsewhere"), ct);
+        Assert.True(await Evicted(cache, 5000, $"Address:GetById:{home.Id}"));
 
         foreach (var collection in new[] { "addresses", "address" })
         {
             var id = ObjectId.GenerateNewId();
             cache.Set($"Address:GetById:{id}", home);
-            await services.GetRequiredService<DynamicRepositoryFactory>().CreateBsonRepository(collection)
-                .InsertAsync(new BsonDocument("_id", id), ct);
-            Assert.True(await ListEvicted(cache, 5000, $"Address:GetById:{id}"));
+            await factory.CreateBsonRepository(collection).InsertAsync(new BsonDocument("_id", id), ct);
+            Assert.True(await Evicted(cache, 5000, $"Address:GetById:{id}"));
         }
         await host.StopAsync();
     }
