@@ -142,7 +142,7 @@ namespace Draveza.AI.Data.Mongodb.Decorators
             var id = GetEntityId(entity);
             if (id != null && session?.IsInTransaction == true)
             {
-                _cache.Remove(GenerateCacheKey("GetById", id));
+                InvalidateEntityCache(id);
             }
             else if (id != null)
             {
@@ -168,7 +168,7 @@ namespace Draveza.AI.Data.Mongodb.Decorators
             var id = GetEntityId(entity);
             if (id != null && session?.IsInTransaction == true)
             {
-                _cache.Remove(GenerateCacheKey("GetById", id));
+                InvalidateEntityCache(id);
             }
             else if (id != null)
             {
