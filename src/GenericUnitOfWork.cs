@@ -215,12 +215,12 @@ public class GenericUnitOfWork : IUnitOfWork
         }
 
         // Create the base repository
-        var loggerFactory = _loggerFactory.CreateLogger<GenericRepository<T>>();
+        var baseRepositoryLogger = _loggerFactory.CreateLogger<GenericRepository<T>>();
         // The inner repository is created directly rather than resolved from DI, and is reached
         // only through the wrapper below.
         var baseRepository = new GenericRepository<T>(
             _database,
-            loggerFactory,
+            baseRepositoryLogger,
             _timestampProvider,
             _timestampOptions,
             null);
