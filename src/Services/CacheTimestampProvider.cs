@@ -253,7 +253,7 @@ public class CacheTimestampProvider : ICacheTimestampProvider
         {
             var value = timestampProperty.GetValue(entity);
             // A null DateTime? yields null here rather than falling back to UpdatedAt.
-            return value as DateTime? ?? (DateTime?)value;
+            return value as DateTime?;
         }
 
         // Try to get timestamp from configured field field
@@ -265,7 +265,7 @@ public class CacheTimestampProvider : ICacheTimestampProvider
              timestampField.FieldType == typeof(DateTime?)))
         {
             var value = timestampField.GetValue(entity);
-            return value as DateTime? ?? (DateTime?)value;
+            return value as DateTime?;
         }
 
         // Try to get timestamp from ITimestampedEntity interface (UpdatedAt)
